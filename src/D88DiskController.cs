@@ -95,7 +95,7 @@ namespace d88disk98
 	        for(int i=0;i<D88Ntracks;i++){
                         TrackOffset[i] = BitConverter.ToInt32(buf, 0x20 + i * 4);
 		        if(TrackOffset[i]>0){
-			        Ntracks=i;
+			        Ntracks=i+1;
 		        }
 	        }
 
@@ -528,7 +528,7 @@ namespace d88disk98
 			        p+=remainofsize;
 
 			        for(j=0;j<Size_of_Sector - remainofsize ;j++){
-				        buf[adrs+0x10+ j ]=0;
+				        buf[adrs+0x10+ remainofsize + j ]=0;
 			        }
 
 		        }
