@@ -281,7 +281,7 @@ namespace d88disk98
 
 	        if( rgex.IsMatch(d88filename)==false )return false;
 	
-	        string extractfilename = rgex.Replace(d88filename,"") +"-" + d88filetable[n].filename + d88filetable[n].ext;
+	        string extractfilename = rgex.Replace(d88filename,"") +"-" + Regex.Replace(d88filetable[n].filename,@"[\\/:*""<>|\x00-\x1F]","#") + d88filetable[n].ext;
 
 	        byte[] tempbuf=new byte[0x10000];
 	        int p=0;
@@ -376,11 +376,12 @@ namespace d88disk98
 
 
         public bool extractfileall(){
+	        bool result=true;
 	        for(int i=0;i<d88filetable.Count;i++){
 	
-		        this.extractfile(i);
+		        if(!this.extractfile(i))result=false;
 	        }
-	        return true;
+	        return result;
         }
         
         public int getcountfreecluster(){
@@ -481,6 +482,7 @@ namespace d88disk98
 	        int nextcluster;
         	
 	        int clusterdir = _addfilename(s0,flag);	// fileName+.ext ->  StocAdrs
+	        if(clusterdir<0)return false;
 
 	        ClusterToTrackSurfaceSecter(ref clusterdir, out trkdir, out surfacedir, out secterdir );
         	
@@ -564,7 +566,7 @@ namespace d88disk98
 	
 	        int adrs;
 
-	        for(int s=1;s<directorySectorLength;s++){
+	        for(int s=1;s<=directorySectorLength;s++){
 
 		        adrs=DicSurfaceTrackSectorToAddress[dir.Surface * 256 * 256+dir.Track * 256 + s];
 
@@ -582,7 +584,7 @@ namespace d88disk98
 				        if(i==0x0F){
                             Buffer.BlockCopy(buf, adrs + i * 0x10, buf, adrs + i * 0x10 + 0x20, 0x10);
 				        } else {
-					        Buffer.BlockCopy(buf, adrs + i * 0x10, buf, adrs + i * 0x10 + 0x20, 0x10);
+					        Buffer.BlockCopy(buf, adrs + i * 0x10, buf, adrs + i * 0x10 + 0x10, 0x10);
 				        }
 
                         Buffer.BlockCopy(filenamebyte, 0, buf, adrs + i * 0x10, 9);

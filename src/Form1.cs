@@ -51,7 +51,10 @@ namespace d88disk98
 
         private void buttonExtractAll_Click(object sender, EventArgs e)
         {
-            d88diskcontroller.extractfileall();
+            if (!d88diskcontroller.extractfileall())
+            {
+                MessageBox.Show("取り出せないファイルがあります");
+            }
         }
 
         private void buttonAdd_Click(object sender, EventArgs e)

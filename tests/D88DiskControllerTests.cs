@@ -80,6 +80,14 @@ namespace d88disk98.Tests
             Assert.Equal(Binary, File.ReadAllBytes(Beside(c, "disk-CODE  BIN.bin")));
             Assert.True(c.extractfile(2));
             Assert.Equal(Text.Concat(new byte[3]), File.ReadAllBytes(Beside(c, "disk-TEXT  TXT.txt")));
+
+            // パス区切りを含む名前もイメージの横に書く
+            D88Image img = new D88Image(0x20);
+            img.Entry(0, "A/B\\C BAS", 0x80, 10);
+            img.Put(Pattern(256), 10);
+            c = Load(img, "disk.d88");
+            Assert.True(c.extractfile(0));
+            Assert.Equal(Pattern(256), File.ReadAllBytes(Beside(c, "disk-A#B#C BAS.bas")));
         }
 
         [Fact]
@@ -140,12 +148,24 @@ namespace d88disk98.Tests
             }
             Assert.Equal(0, c.readdirectory());
             Assert.Equal(153, c.getcountfreecluster());
+
+            // ディレクトリに空きがない
+            D88Image full = new D88Image(0x20);
+            for (int n = 0; n < 12 * 16; n++) full.Entry(n, "FULL  TXT", 0x00, 10);
+            c = Load(full, "full.d88");
+            File.WriteAllBytes(Beside(c, "full-NEWPROG01.bas"), Pattern(100));
+            Assert.False(c.addfile(Beside(c, "full-NEWPROG01.bas")));
+            Assert.Equal(153, c.getcountfreecluster());
         }
 
         [Theory, InlineData(0x10), InlineData(0x20)]
         public void D88write_saves_plus_image_that_lists_and_extracts_added_file(int media)
         {
-            D88DiskController c = Load(new D88Image((byte)media), "disk.d88");
+            // 拡張領域の印 (@exst) がセクタの最後から 2 番目にある
+            D88Image img = new D88Image((byte)media);
+            for (int n = 0; n < 14; n++) img.Entry(n, "OLD   TXT", 0x00, 10);
+            img.Entry(14, "@exst    ", 0x00, 0);
+            D88DiskController c = Load(img, "disk.d88");
             // 機械語: 開始 0xC000, 終了 0xC000 + 20 * 256 + 96 (最後のセクタは途中まで)
             byte[] data = new byte[] { 0x00, 0xC0, 0x60, 0xD4 }.Concat(Pattern(20 * 256 + 96)).ToArray();
             File.WriteAllBytes(Beside(c, "disk-SAVEPROG1.bin"), data);
@@ -154,8 +174,9 @@ namespace d88disk98.Tests
 
             D88DiskController saved = new D88DiskController();
             Assert.True(saved.D88Load(Beside(c, "disk+.d88")));
-            Assert.Equal("SAVEPROG1.bin", saved.d88filetable[0].filename + saved.d88filetable[0].ext);
-            Assert.True(saved.extractfile(0));
+            Assert.Equal(15, saved.d88filetable.Count);
+            Assert.Equal("SAVEPROG1.bin", saved.d88filetable[14].filename + saved.d88filetable[14].ext);
+            Assert.True(saved.extractfile(14));
             Assert.Equal(data, File.ReadAllBytes(Beside(c, "disk+-SAVEPROG1.bin")));
         }
     }
