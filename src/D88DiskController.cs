@@ -101,7 +101,7 @@ namespace d88disk98
 
 	
             // cluster str data
-            createDicClusterToAdrs();
+            createDicSurfaceTrackSectorToAddress();
 
 	        int adrsFAT1,adrsFAT2;
 	        if(!DicSurfaceTrackSectorToAddress.TryGetValue(fat1.SurfaceTrackSectorToKey(), out adrsFAT1))return false;
@@ -233,13 +233,12 @@ namespace d88disk98
         }
 
         
-        public void createDicClusterToAdrs()
+        public void createDicSurfaceTrackSectorToAddress()
         {
             DicSurfaceTrackSectorToAddress.Clear();
             const int top = 0x2B0;
             int adrs;
-            int gtt=0, ptt=0, srt=0;
-            BitConverter.ToInt32(buf, 0x1C);
+            int surface=0, sector=0, key=0;
 
             StringBuilder sb = new StringBuilder();
             adrs = top;
@@ -247,9 +246,9 @@ namespace d88disk98
             while (adrs + 0x10 <= buf.Length && buf[adrs] < Ntracks / 2)
             {
 
-                gtt = (int)buf[adrs + 0x1];
-                ptt = (int)buf[adrs + 0x2];
-                srt = gtt * 256 * 256 + (int)buf[adrs] * 256 + ptt;
+                surface = buf[adrs + 0x1];
+                sector = buf[adrs + 0x2];
+                key = surface * 256 * 256 + buf[adrs] * 256 + sector;
 
                 sb.Append(adrs.ToString("X8"));
                 sb.Append(" ");
@@ -260,7 +259,7 @@ namespace d88disk98
                 }
                 sb.Append("\n");
 
-                DicSurfaceTrackSectorToAddress.Add(srt, adrs);
+                DicSurfaceTrackSectorToAddress.Add(key, adrs);
 
                 int sectorLength = BitConverter.ToInt16(buf, adrs + 0x0E);
                 if (sectorLength < 0)
