@@ -445,34 +445,31 @@ namespace d88disk98
 	        }
 
 
-	        Regex regex0 = new Regex("(?<=(\\\\|-))[^\\\\]{9}(?=\\.)");
-	        Regex regex1 = new	Regex(@"(?<=\.)[^.]*?$");
+	        Regex regexName = new Regex("(?<=(\\\\|-))[^\\\\]{9}(?=\\.)");
+	        Regex regexExt = new	Regex(@"(?<=\.)[^.]*?$");
 
 
-	        if(regex0.IsMatch(insfile)==false){
+	        if(regexName.IsMatch(insfile)==false){
 		        return false;
 	        }
-	        if(regex1.IsMatch(insfile)==false){
+	        if(regexExt.IsMatch(insfile)==false){
 		        return false;
 	        }
         	
             
 	        int flag=0;
-	        string s0="";
-        	
-	        s0=regex0.Matches(insfile)[0].Value;
+	        string name=regexName.Matches(insfile)[0].Value;
 	
-	        string s1="";
-	        s1=regex1.Matches(insfile)[0].Value;
-	        if(s1.Contains("bin"))flag=0x01;
-	        else if(s1.Contains("bas"))flag=0x80;
-	        else if(s1.Contains("txt"))flag=0x00;
+	        string ext=regexExt.Matches(insfile)[0].Value;
+	        if(ext.Contains("bin"))flag=0x01;
+	        else if(ext.Contains("bas"))flag=0x80;
+	        else if(ext.Contains("txt"))flag=0x00;
 	        else return false;
         	
 	        int i=0;
-	        for(i=0;i<s0.Count();i++){
-		        if(s0[i]<0x20)return false;
-		        if(0x80<=s0[i] && s0[i]<=0x9F)return false;
+	        for(i=0;i<name.Count();i++){
+		        if(name[i]<0x20)return false;
+		        if(0x80<=name[i] && name[i]<=0x9F)return false;
 	        }
         	
 	        int j=0,l,s,adrs;
@@ -480,7 +477,7 @@ namespace d88disk98
 	        int trkdir,surfacedir,secterdir;
 	        int nextcluster;
         	
-	        int clusterdir = _addfilename(s0,flag);	// fileName+.ext ->  StocAdrs
+	        int clusterdir = _addfilename(name,flag);	// fileName+.ext ->  StocAdrs
 	        if(clusterdir<0)return false;
 
 	        ClusterToTrackSurfaceSecter(ref clusterdir, out trkdir, out surfacedir, out secterdir );
