@@ -215,7 +215,7 @@ namespace d88disk98
 	        case 0:
 		        track=cluster/4;
 		        surface=(cluster/2)%2;
-		        secter=(cluster%2)*8 + 1;
+		        secter=(cluster%2)*Nsectors_of_Cluster_2D + 1;
 		        return true;
 	        case 0x10:
 	        case 0x20:
