@@ -324,12 +324,12 @@ namespace d88disk98
 
 
 	        if(nextcluster<0xF8){
-		        int nextsclusterCount = nextcluster - 0xC0 ;
+		        int sectorCount = nextcluster - 0xC0 ;
 
 		        ClusterToTrackSurfaceSecter(ref cluster, out trkdir, out surfacedir, out secterdir);
 
 
-		        for(s= 0;s<nextsclusterCount;s++){
+		        for(s= 0;s<sectorCount;s++){
 			        if(!DicSurfaceTrackSectorToAddress.TryGetValue(
 				        surfacedir*256*256+trkdir*256+secterdir + s, out adrs))return false;
 
