@@ -4,7 +4,7 @@ using System.Text;
 
 namespace d88disk98.Tests
 {
-    // テスト用の N88-BASIC D88 イメージをコードで組み立てる (../shared/jobs.md の形式)
+    // テスト用の N88-BASIC D88 イメージをコードで組み立てる
     class D88Image
     {
         public byte[] buf;
